@@ -491,13 +491,13 @@ namespace NtslGuardOffline {
         // .src/.src.bak/.stg.bak so sao apagados quando existe o .stg correspondente.
 
         private static bool EstaEmStrategy(string caminho) {
-            // Needs a backslash on both sides, so only files below a folder named exactly Strategy
-            // match, not names like "MyStrategy".
-            return caminho.IndexOf("\\Strategy\\", StringComparison.OrdinalIgnoreCase) >= 0;
+            // Needs a directory separator on both sides, so only files below a folder named exactly
+            // Strategy match, not names like "MyStrategy".
+            return caminho.IndexOf(Path.DirectorySeparatorChar + "Strategy" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static bool EstaEmSent(string caminho) {
-            return caminho.IndexOf("\\Sent\\", StringComparison.OrdinalIgnoreCase) >= 0;
+            return caminho.IndexOf(Path.DirectorySeparatorChar + "Sent" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         // nome base do .sent (sem .stg.sent/.src.bak.sent/.src.sent)

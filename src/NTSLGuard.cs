@@ -11,7 +11,7 @@ namespace NtslGuardOffline
     public class Program
     {
         public const string Versao = "2.0.1";
-        public const string UrlLicenca = "https://licencas.example/ntsl/api/protect-licenca.php";
+        public static readonly string UrlLicenca = Environment.GetEnvironmentVariable("NTSL_URL_LICENCA") ?? "https://licencas.example/ntsl/api/protect-licenca.php";
         // Revalida a licenca online a cada 6 horas.
         public const int IntervaloValidacaoMinutos = 360;
         public const int ToleranciaOfflineHoras = 24;
