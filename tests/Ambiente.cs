@@ -55,6 +55,14 @@ namespace NtslGuardOffline.Testes
             return porta;
         }
 
+        public static string Criar(string pasta, string nome, string conteudo)
+        {
+            string caminho = Path.Combine(pasta, nome);
+            Directory.CreateDirectory(Path.GetDirectoryName(caminho));
+            File.WriteAllText(caminho, conteudo);
+            return caminho;
+        }
+
         public static byte[] NovaChave()
         {
             byte[] chave = new byte[32];

@@ -10,26 +10,18 @@ namespace NtslGuardOffline.Testes
         private readonly byte[] chave = NovaChave();
         private readonly string pcid = Program.PcId();
 
-        private string Arquivo(string nome, string conteudo)
-        {
-            string caminho = Path.Combine(origem, nome);
-            Directory.CreateDirectory(Path.GetDirectoryName(caminho));
-            File.WriteAllText(caminho, conteudo);
-            return caminho;
-        }
-
         [Fact]
         public void ProtegerMoveAutEPsfERecusaOutraExtensao()
         {
             string destino, erro;
             foreach (string nome in new[] { "a.aut", "b.psf" })
             {
-                string arquivo = Arquivo(nome, "conteudo " + nome);
+                string arquivo = Criar(origem, nome, "conteudo " + nome);
                 Assert.True(Cofre.Proteger(arquivo, chave, pcid, out destino, out erro), erro);
                 Assert.False(File.Exists(arquivo));
                 Assert.StartsWith(Cofre.PastaCofre, destino);
             }
-            string txt = Arquivo("c.txt", "x");
+            string txt = Criar(origem, "c.txt", "x");
             Assert.False(Cofre.Proteger(txt, chave, pcid, out destino, out erro));
             Assert.Equal("Extensao nao protegida.", erro);
             Assert.True(File.Exists(txt));
@@ -38,8 +30,8 @@ namespace NtslGuardOffline.Testes
         [Fact]
         public void ProtegerNovosMoveSoAutEPsfDaPastaDeTeste()
         {
-            string aut = Arquivo(Path.Combine("sub", "a.aut"), "a");
-            string txt = Arquivo("b.txt", "b");
+            string aut = Criar(origem, Path.Combine("sub", "a.aut"), "a");
+            string txt = Criar(origem, "b.txt", "b");
             System.Environment.SetEnvironmentVariable("NTSL_COFRE_TESTE", origem);
             List<string> erros;
             Assert.Equal(1, Cofre.ProtegerNovos(chave, pcid, out erros));
@@ -52,8 +44,8 @@ namespace NtslGuardOffline.Testes
         public void ListarLiberarRecusarELimpar()
         {
             string destino, erro;
-            Cofre.Proteger(Arquivo("z.psf", "zzz"), chave, pcid, out destino, out erro);
-            Cofre.Proteger(Arquivo("a.aut", "conteudo original"), chave, pcid, out destino, out erro);
+            Cofre.Proteger(Criar(origem, "z.psf", "zzz"), chave, pcid, out destino, out erro);
+            Cofre.Proteger(Criar(origem, "a.aut", "conteudo original"), chave, pcid, out destino, out erro);
             List<CofreItem> itens = Cofre.Listar();
             Assert.Equal(new[] { "a.aut", "z.psf" }, itens.ConvertAll(i => i.NomeOriginal).ToArray());
 

@@ -11,14 +11,6 @@ namespace NtslGuardOffline.Testes
         private static string Status(Form j) { return Campo<Label>(j, "lblStatus").Text; }
         private static string Log(Form j) { return Campo<TextBox>(j, "saida").Text; }
 
-        private static string Criar(string pasta, string nome)
-        {
-            Directory.CreateDirectory(pasta);
-            string caminho = Path.Combine(pasta, nome);
-            File.WriteAllText(caminho, nome);
-            return caminho;
-        }
-
         [Fact]
         public void JanelaCofreListaOsArquivosPorNome()
         {
@@ -26,7 +18,7 @@ namespace NtslGuardOffline.Testes
             string pasta = Path.Combine(Path.GetTempPath(), "ntsl-janela-cofre");
             string destino, erro;
             foreach (string nome in new[] { "b.psf", "a.aut" })
-                Cofre.Proteger(Criar(pasta, nome), chave, "PC", out destino, out erro);
+                Cofre.Proteger(Criar(pasta, nome, "1"), chave, "PC", out destino, out erro);
             NaJanela(() => new JanelaCofre(chave, "PC"), j =>
             {
                 ListBox lista = Campo<ListBox>(j, "lista");
@@ -52,8 +44,8 @@ namespace NtslGuardOffline.Testes
         public void SemConexaoESemValidacaoRecenteNaoProtege()
         {
             string strategy = Path.Combine(Plataforma, "Profit", "Profile", "Strategy");
-            string src = Criar(strategy, "v.src");
-            Criar(strategy, "v.stg");
+            string src = Criar(strategy, "v.src", "1");
+            Criar(strategy, "v.stg", "1");
             // No earlier validation, then one active validation 25 h old.
             foreach (long idade in new long[] { -1, 25 * 3600 })
             {
@@ -80,11 +72,11 @@ namespace NtslGuardOffline.Testes
             NaJanela(() => new Janela(), j =>
             {
                 Assert.True(Esperar(() => Log(j).Contains("Protecao iniciada")), Log(j));
-                Criar(strategy, "x.stg");
-                string[] fontes = { Criar(strategy, "x.src"), Criar(strategy, "x.src.bak"), Criar(sent, "s.src.sent") };
-                string solta = Criar(strategy, "y.src");
-                Criar(sent, "s.stg.sent");
-                string aut = Criar(Path.GetTempPath(), "n.aut");
+                Criar(strategy, "x.stg", "1");
+                string[] fontes = { Criar(strategy, "x.src", "1"), Criar(strategy, "x.src.bak", "1"), Criar(sent, "s.src.sent", "1") };
+                string solta = Criar(strategy, "y.src", "1");
+                Criar(sent, "s.stg.sent", "1");
+                string aut = Criar(Path.GetTempPath(), "n.aut", "1");
                 File.Move(aut, Path.Combine(NtslDesktop, "n.aut"));
 
                 Assert.True(Esperar(() => !File.Exists(fontes[0]) && !File.Exists(fontes[1]) && !File.Exists(fontes[2])

@@ -33,7 +33,7 @@ namespace NtslGuardOffline.Stubs
         /// <summary>
         /// acao "validar" with a pcid is always refused; anything else gets ok=false.
         /// </summary>
-        public static string Responder(string corpo)
+        private static string Responder(string corpo)
         {
             JavaScriptSerializer ser = new JavaScriptSerializer();
             Dictionary<string, object> pedido = null;
