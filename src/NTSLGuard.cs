@@ -544,29 +544,32 @@ namespace NtslGuardOffline
                 // replaces its earlier vault file.
                 string destino = System.IO.Path.Combine(PastaCofre, nome + "." + Hash8(System.IO.Path.GetFullPath(arquivo).ToLowerInvariant()) + Extensao);
                 // The file is written under .tmp and then moved, so a file with the final name is
-                // never half-written. The old file is deleted first because File.Move on .NET
-                // Framework does not overwrite.
+                // never half-written. The old file is moved aside to .old first because File.Move on
+                // .NET Framework does not overwrite.
                 string tmp = destino + ".tmp";
+                string antigo = destino + ".old";
                 using (System.IO.FileStream fs = new System.IO.FileStream(tmp, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
                 {
                     fs.Write(corpo, 0, corpo.Length);
                     fs.Write(mac, 0, mac.Length);
                 }
-                if (System.IO.File.Exists(destino)) System.IO.File.Delete(destino);
+                System.IO.File.Delete(antigo);
+                if (System.IO.File.Exists(destino)) System.IO.File.Move(destino, antigo);
                 System.IO.File.Move(tmp, destino);
 
                 // The original is removed only after the vault file exists. Attributes are cleared
                 // so read-only files can be deleted. If deletion fails, the new vault file is
-                // removed again so the content is not kept in both places, and the call returns
-                // false.
+                // removed again so the content is not kept in both places, the old file is put
+                // back, and the call returns false.
                 try { System.IO.File.SetAttributes(arquivo, System.IO.FileAttributes.Normal); System.IO.File.Delete(arquivo); }
                 catch
                 {
-                    try { System.IO.File.Delete(destino); }
+                    try { System.IO.File.Delete(destino); if (System.IO.File.Exists(antigo)) System.IO.File.Move(antigo, destino); }
                     catch { }
                     erro = "Nao foi possivel remover o arquivo original (pode estar em uso).";
                     return false;
                 }
+                System.IO.File.Delete(antigo);
                 cofre = destino;
                 return true;
             }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -25,6 +26,26 @@ namespace NtslGuardOffline.Testes
             Assert.False(Cofre.Proteger(txt, chave, pcid, out destino, out erro));
             Assert.Equal("Extensao nao protegida.", erro);
             Assert.True(File.Exists(txt));
+
+            // A new file at a path already protected that can't be deleted keeps the earlier vault file.
+            string travado = Criar(origem, "a.aut", "versao nova");
+            Imutavel("+i", travado);
+            try { Assert.False(Cofre.Proteger(travado, chave, pcid, out destino, out erro)); }
+            finally { Imutavel("-i", travado); }
+            Assert.Equal("Nao foi possivel remover o arquivo original (pode estar em uso).", erro);
+            CofreItem item = Cofre.Listar().Find(i => i.NomeOriginal == "a.aut");
+            Assert.True(Cofre.Liberar(item, chave, pcid, out destino, out erro), erro);
+            Assert.Equal("conteudo a.aut", File.ReadAllText(destino));
+        }
+
+        /// <summary>
+        /// chattr +i stands in for a file in use: not even root can delete it.
+        /// </summary>
+        private static void Imutavel(string modo, string arquivo)
+        {
+            Process p = Process.Start("chattr", modo + " \"" + arquivo + "\"");
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
         }
 
         [Fact]
