@@ -118,8 +118,8 @@ namespace NtslGuardOffline {
 
             // revalida a licenca a cada 6h
             timerValidacao = new System.Windows.Forms.Timer();
-            // 6 × 3600 × 1000 = 21,600,000 ms, well within the int range of Interval.
-            timerValidacao.Interval = 6 * 3600 * 1000;
+            // 360 × 60 × 1000 = 21,600,000 ms, well within the int range of Interval.
+            timerValidacao.Interval = Program.IntervaloValidacaoMinutos * 60 * 1000;
             timerValidacao.Tick += delegate { ValidarAgora(false); };
             timerValidacao.Start();
 
@@ -307,13 +307,13 @@ namespace NtslGuardOffline {
                     // online check supplies it again in the active branch below.
                     CarregarChaveCache();
                     lblStatus.Text = "Sem conexao. Ultima validacao ha " + Tempo(idade)
-                        + ". Protecao mantida por ate " + 24 + "h.";
+                        + ". Protecao mantida por ate " + Program.ToleranciaOfflineHoras + "h.";
                     lblStatus.ForeColor = Alerta;
                     if (!protegendo) IniciarProtecao();
                     if (cofreAuto) ProtegerNovosCofre(false);
                     Registrar("Servidor indisponivel; usando a ultima validacao.");
                     if (manual) MessageBox.Show("Sem conexao com o servidor. A licenca continua valida por ate "
-                        + 24 + "h.", "NTSL Protect",
+                        + Program.ToleranciaOfflineHoras + "h.", "NTSL Protect",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 } else {
                     PararProtecao();
