@@ -231,12 +231,11 @@ namespace NtslGuardOffline {
             // The worker gets its own copy, so LimparChave nulling the field mid-scan does not
             // affect it.
             byte[] chave = (byte[])chaveCofre.Clone();
-            string id = pcid;
             new System.Threading.Thread(delegate() {
                 List<string> erros = new List<string>();
                 int total = 0;
                 try {
-                    total = Cofre.ProtegerNovos(chave, id, out erros);
+                    total = Cofre.ProtegerNovos(chave, pcid, out erros);
                 } catch (Exception ex) {
                     erros.Add(ex.Message);
                 }
@@ -381,15 +380,14 @@ namespace NtslGuardOffline {
             // Vault source folders are added only if not already a root; the comparison is on the
             // exact string, ignoring case, so "C:\X" and "C:\X\" count as different.
             foreach (string origem in Cofre.PastasOrigem()) {
-                string r = origem; bool repetida = false;
+                bool repetida = false;
                 foreach (string p in pastas)
-                    if (string.Equals(p, r, StringComparison.OrdinalIgnoreCase)) { repetida = true; break; }
-                if (!repetida) pastas.Add(r);
+                    if (string.Equals(p, origem, StringComparison.OrdinalIgnoreCase)) { repetida = true; break; }
+                if (!repetida) pastas.Add(origem);
             }
 
             foreach (string pasta in pastas) {
-                string p = pasta;
-                VigiarPasta(p);
+                VigiarPasta(pasta);
             }
 
             if (timerFila == null) {
@@ -641,37 +639,30 @@ namespace NtslGuardOffline {
             varrendo = true;
             int monitorados = 0;
             try {
-                foreach (string diretorio in Pastas("Strategy")) {
-                    string dir = diretorio;
+                foreach (string dir in Pastas("Strategy")) {
                     try {
                         foreach (string stg in Directory.GetFiles(dir, "*.stg")) {
-                            string arq = stg;
-                            TratarArquivo(arq, false);
+                            TratarArquivo(stg, false);
                             // Counts .stg files handled, not distinct strategies.
                             monitorados++;
                         }
                         foreach (string src in Directory.GetFiles(dir, "*.src")) {
-                            string arq = src;
-                            TratarArquivo(arq, false);
+                            TratarArquivo(src, false);
                         }
                         // "*.bak" covers both .src.bak and .stg.bak.
                         foreach (string bak in Directory.GetFiles(dir, "*.bak")) TratarArquivo(bak, false);
                     } catch { }
                 }
-                foreach (string diretorio in Pastas("Sent")) {
-                    string dir = diretorio;
+                foreach (string dir in Pastas("Sent")) {
                     try {
                         foreach (string arq in Directory.GetFiles(dir, "*.stg.sent")) {
-                            string a = arq;
-                            TratarArquivo(a, false);
+                            TratarArquivo(arq, false);
                         }
                         foreach (string arq in Directory.GetFiles(dir, "*.src.sent")) {
-                            string a = arq;
-                            TratarArquivo(a, false);
+                            TratarArquivo(arq, false);
                         }
                         foreach (string arq in Directory.GetFiles(dir, "*.src.bak.sent")) {
-                            string a = arq;
-                            TratarArquivo(a, false);
+                            TratarArquivo(arq, false);
                         }
                     } catch { }
                 }
