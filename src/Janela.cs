@@ -557,10 +557,10 @@ namespace NtslGuardOffline {
                 // .aut/.psf em qualquer pasta da plataforma sao movidos para o
                 // cofre criptografado.
                 if ((nome.EndsWith(".aut") || nome.EndsWith(".psf")) && cofreAuto && chaveCofre != null) {
-                    string id, detalhe;
+                    string destino, detalhe;
                     // Without registrar (full scan) failures stay silent, so a file that keeps
                     // failing is not logged again every minute.
-                    if (Cofre.Proteger(caminho, chaveCofre, pcid, out id, out detalhe)) {
+                    if (Cofre.Proteger(caminho, chaveCofre, pcid, out destino, out detalhe)) {
                         Registrar("Cofre: protegido " + Path.GetFileName(caminho));
                     } else if (!string.IsNullOrEmpty(detalhe) && registrar) {
                         Registrar("Cofre: falha em " + Path.GetFileName(caminho) + " - " + detalhe);

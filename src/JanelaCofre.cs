@@ -100,15 +100,15 @@ namespace NtslGuardOffline
                 d.Filter = "Arquivos .aut/.psf|*.aut;*.psf|Todos os arquivos|*.*";
                 d.Multiselect = true;
                 if (d.ShowDialog(this) != DialogResult.OK) return;
-                int okn = 0;
+                int protegidos = 0;
                 var falhas = new List<string>();
                 string saida, msg;
                 // Each file is handled on its own; one failure is recorded with its name and the
                 // rest still run.
-                foreach (var f in d.FileNames) { if (Cofre.Proteger(f, chave, pcid, out saida, out msg)) okn++; else falhas.Add(Path.GetFileName(f) + ": " + msg); }
+                foreach (var f in d.FileNames) { if (Cofre.Proteger(f, chave, pcid, out saida, out msg)) protegidos++; else falhas.Add(Path.GetFileName(f) + ": " + msg); }
                 // Refreshes once after all files, even if every one failed.
                 AtualizarLista();
-                string txt = okn + " arquivo(s) protegidos no cofre.";
+                string txt = protegidos + " arquivo(s) protegidos no cofre.";
                 if (falhas.Count > 0) txt += "\n\nAvisos:\n" + string.Join("\n", falhas.ToArray());
                 MessageBox.Show(txt, "NTSL Protect - cofre", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
