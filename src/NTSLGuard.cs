@@ -632,7 +632,7 @@ namespace NtslGuardOffline
             try
             {
                 if (!System.IO.Directory.Exists(PastaCofre)) return itens;
-                foreach (string arquivo in System.IO.Directory.GetFiles(PastaCofre, "*.ntslv"))
+                foreach (string arquivo in System.IO.Directory.GetFiles(PastaCofre, "*" + Extensao))
                 {
                     try
                     {
